@@ -1,0 +1,73 @@
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Configuration.Install;
+using System.ServiceProcess;
+
+
+namespace ACDService
+{
+    /// <summary>
+    /// Установщик и дсинсталлятор проекта.
+    /// </summary>
+    [RunInstaller(true)]
+    public class ProjectInstaller : Installer
+    {
+        private System.ComponentModel.IContainer components = null;
+        private System.ServiceProcess.ServiceProcessInstaller acdProcessInstaller;
+        private System.ServiceProcess.ServiceInstaller acdEventRecInstaller;
+
+        /// <summary>
+        /// Конструктор класса Установщика и деинсталлятора.
+        /// </summary>
+        public ProjectInstaller()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Обработчик окончания установщика.
+        /// </summary>
+        private void serviceProcessInstaller1_Committed(object sender, InstallEventArgs e)
+        {
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        #region Component Designer generated code
+
+        private void InitializeComponent()
+        {
+            this.acdProcessInstaller = new System.ServiceProcess.ServiceProcessInstaller();
+            this.acdEventRecInstaller = new System.ServiceProcess.ServiceInstaller();
+            // 
+            // acdProcessInstaller
+            // 
+            this.acdProcessInstaller.Account = System.ServiceProcess.ServiceAccount.LocalSystem;
+            this.acdProcessInstaller.Installers.AddRange(new System.Configuration.Install.Installer[] {
+            this.acdEventRecInstaller});
+            this.acdProcessInstaller.Password = null;
+            this.acdProcessInstaller.Username = null;
+            this.acdProcessInstaller.Committed += new System.Configuration.Install.InstallEventHandler(this.serviceProcessInstaller1_Committed);
+            // 
+            // acdEventRecInstaller
+            // 
+            this.acdEventRecInstaller.ServiceName = "ACDService";
+            this.acdEventRecInstaller.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
+            // 
+            // ProjectInstaller
+            // 
+            this.Installers.AddRange(new System.Configuration.Install.Installer[] {
+            this.acdProcessInstaller});
+
+        }
+
+        #endregion
+    }
+}
