@@ -582,6 +582,8 @@ namespace ACDService
 
                 
                  //message confirmations
+                 case ACDMethodID.ACD_STATUS_SUBSCRIBE:
+                 case ACDMethodID.ACD_CONFIG_SUBSCRIBE:
                  case ACDMethodID.ACD_CALL_SUBSCRIBE:
                     break;
                 
@@ -745,7 +747,7 @@ namespace ACDService
                              mVersion = IPAddress.HostToNetworkOrder((short)6),
                              mType = IPAddress.HostToNetworkOrder((short)msgType),
                              mCommandID = IPAddress.HostToNetworkOrder((short)methodID),
-                             mReasonID = IPAddress.HostToNetworkOrder((short)ACDReasonType.ACD_REASON_NONE),
+                             mReasonID = IPAddress.HostToNetworkOrder((short)ACDReasonType.ACD_OK),
                              mTransactionID = IPAddress.HostToNetworkOrder(AcdStatMsgHelper.randObj.Next() % 1000),                             
                              mTimestamp = 0
                          };
@@ -884,19 +886,20 @@ namespace ACDService
 
         /// <summary>
         /// Creates the database, then the tables in order. A failed step drops only the table it
-        /// was building and stops. ConnectionString is first set here, after acd_db exists.
+        /// was building and stops. ConnectionString is first set here, before acd_db is created, so
+        /// that CheckConnection can reach acd_db once the server is up even if this call fails.
         /// </summary>
         internal static bool CheckDatabaseForFirstTime(AcdClient client)
         {
+            client.ConnectionString = string.Format("server={0};port={1};uid={2};pwd={3};database=acd_db",
+                client._dbaddress, client._dbport, client._dbuser, client._dbpassword);
+
             //  1) database
             if (!CreateDatabase(client))
             {
                 client.LogError("Failed to create database");
                 return false;
             }
-
-            client.ConnectionString = string.Format("server={0};port={1};uid={2};pwd={3};database=acd_db",
-                client._dbaddress, client._dbport, client._dbuser, client._dbpassword);
 
             
 
@@ -1898,8 +1901,8 @@ namespace ACDService
                     command.Connection.Open();
                     if (command.Connection.Ping())
                     {
-                        // CheckDatabaseForFirstTime sets ConnectionString; before that it is
-                        // empty, Open fails, and DbStatus stays "N".
+                        // CheckDatabaseForFirstTime sets ConnectionString even when the server
+                        // is down, so this is reached once acd_db can be opened.
                         if (DbStatus == "N")
                         {
                             TablesNormalization(client);

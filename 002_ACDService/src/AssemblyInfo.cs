@@ -29,3 +29,5 @@ using System.Runtime.InteropServices;
 //      Revision
 //
 [assembly: AssemblyVersion("2.1.5381.30890")]
+
+[assembly: InternalsVisibleTo("ACDService.Tests")]

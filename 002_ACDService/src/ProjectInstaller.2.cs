@@ -9,20 +9,11 @@ namespace ACDService
     /// <summary>
     /// Установщик и дсинсталлятор проекта.
     /// </summary>
-    [RunInstaller(true)]
-    public class ProjectInstaller : Installer
+    public partial class ProjectInstaller : Installer
     {
         private System.ComponentModel.IContainer components = null;
         private System.ServiceProcess.ServiceProcessInstaller acdProcessInstaller;
         private System.ServiceProcess.ServiceInstaller acdEventRecInstaller;
-
-        /// <summary>
-        /// Конструктор класса Установщика и деинсталлятора.
-        /// </summary>
-        public ProjectInstaller()
-        {
-            InitializeComponent();
-        }
 
         /// <summary>
         /// Обработчик окончания установщика.

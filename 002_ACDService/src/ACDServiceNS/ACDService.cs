@@ -132,6 +132,7 @@ namespace ACDServiceNS
                     if (exiting)
                     {
                         WriteLog(LogLevel.Info, "Signaled exiting. ");
+                        global::ACDService.Server.StopCollectingData();
 
                         // OnStop blocks on this event, so it must be set before the worker exits.
                         waitForCloseEvent.Set();
