@@ -79,6 +79,7 @@ namespace ACDService.Tests
                 Assert.DoesNotContain("Unusual command ID", logText);
                 WaitFor(() => device.Said("Client link closed"), 5);
             }
+            Directory.Delete(dir, true);
         }
     }
 }
