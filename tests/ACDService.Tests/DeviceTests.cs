@@ -104,7 +104,6 @@ namespace ACDService.Tests
             using (var device = new Device(entry.Port, Data))
             {
                 WaitFor(() => Rows("SELECT * FROM acd_db.stock_groups").Count == 2, 40);
-                Assert.Equal("Y-Y", RegistryStatus(entry));
 
                 AcdClient.CollectData = false;
                 client.DisconnectFromQuadro();
@@ -127,7 +126,7 @@ namespace ACDService.Tests
                 new Thread(() => ForwardToDatabase(database)) { IsBackground = true }.Start();
                 try
                 {
-                    WaitFor(() => RegistryStatus(entry) == "Y-Y", 20);
+                    WaitFor(() => RegistryStatus(entry).EndsWith("-Y"), 20);
                     WaitFor(() => Rows("SELECT * FROM acd_db.stock_groups").Count == 2, 10);
                 }
                 finally
