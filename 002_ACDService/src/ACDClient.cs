@@ -23,13 +23,13 @@ namespace ACDService
         private static readonly Logger LOG = LogManager.GetCurrentClassLogger();
         /// <summary>
         /// Shared by every client instance, so all database writes from all clients run one at a
-        /// time. A lock that is not acquired within 500 ms throws, and the outer catch blocks
-        /// swallow it, so that write is silently skipped.
+        /// time. A lock that is not acquired within 500 ms throws, and the outer catch blocks log
+        /// it and skip that write.
         /// </summary>
         private static ReaderWriterLock queryWriteLock = new ReaderWriterLock();
 
         /// <summary>
-        /// Single receive buffer: every receive writes from index 0, so a header or body must be
+        /// Single receive buffer: every header or body is read in from index 0, so it must be
         /// fully parsed before the next receive is posted. Bodies larger than 4096 bytes are
         /// refused in ProcessHeader.
         /// </summary>
@@ -183,11 +183,15 @@ namespace ACDService
             {
                 
                 // Any previous socket is shut down first so that two live links to the same
-                // endpoint never coexist.
+                // endpoint never coexist. One that never connected is only closed.
                 if ( _clientsocket != null && _clientsocket.Connected)
                 {
                     _clientsocket.Shutdown(SocketShutdown.Both);
                     Thread.Sleep(10);
+                    _clientsocket.Close();
+                }
+                else if (_clientsocket != null)
+                {
                     _clientsocket.Close();
                 }
                 // Setting Connecting before the attempt keeps the collector loop from starting a
@@ -274,14 +278,22 @@ namespace ACDService
             try
             {
                 SocketError errorCode;
-                // A receive can return fewer bytes than were asked for. The parsers still read
-                // from the start of the full buffer.
                 int nBytesReceived = _userState.tcpSocket.EndReceive(ar, out errorCode);
 
                 // Zero bytes means the peer closed the link. Disconnected then makes the collector
                 // loop reconnect.
                 if (nBytesReceived > 0)
                 {
+                    // A receive can return fewer bytes than were asked for. The rest is read in
+                    // after them, so the parsers see the whole header or body.
+                    _userState.receivedByteCount += nBytesReceived;
+                    if (_userState.receivedByteCount < _userState.expectedByteCount)
+                    {
+                        _userState.tcpSocket.BeginReceive(dataBuffer, _userState.receivedByteCount,
+                            _userState.expectedByteCount - _userState.receivedByteCount, SocketFlags.None,
+                            OnRecievedData, _userState);
+                        return;
+                    }
                     if (_userState.expectedMsgType == ReceiveMessageType.AcdMessageHeader)
                     {
                         ProcessHeader(nBytesReceived);
@@ -321,19 +333,21 @@ namespace ACDService
 
         /// <summary>
         /// Parses the header at the start of dataBuffer, remembers its command, reason, type and
-        /// timestamp for the body, and posts the next receive. A header with no body leaves the
-        /// size at 4096 with state unchanged, so the next read takes up to a full buffer.
+        /// timestamp for the body, and posts the next receive. A body that is not parsed, such as
+        /// one with a failure reason or an unknown ID, is read and skipped, so the next read starts
+        /// at the following header.
         /// </summary>
         void ProcessHeader(int nBytesReceived)
         {
             ACDStatMsgHeader hdrMsg;
             AcdStatMsgHelper.ByteArrayToMsgHeader(dataBuffer, out hdrMsg);
-            int nextExpectedSize = 4096;
+            int nextExpectedSize = hdrMsg.mSize - _msgHeaderSize;
             int dataOffset = 0;
             _userState.acdCommand = hdrMsg.mCommandID;
             _userState.acdReason = (ACDReasonType)hdrMsg.mReasonID;
             _userState.acdMsgType = (ACDMessageType)hdrMsg.mType;
             _userState.acdDate = hdrMsg.mTimestamp;
+            _userState.expectedMsgType = ReceiveMessageType.Ignore;
             switch ((ACDMessageType)hdrMsg.mType)
             {
                 case ACDMessageType.ACD_STAT_MSG_RESPONSE:
@@ -354,6 +368,12 @@ namespace ACDService
                 LogError("Invalid message size : " + hdrMsg.mSize);
                 DisconnectFromQuadro();
                 return;
+            }
+            // A message without a body is followed at once by the next header.
+            if (nextExpectedSize == 0)
+            {
+                _userState.expectedMsgType = ReceiveMessageType.AcdMessageHeader;
+                nextExpectedSize = _msgHeaderSize;
             }
 
             SetupRecieveCallback(_userState, nextExpectedSize, dataOffset);
@@ -451,9 +471,9 @@ namespace ACDService
                         LogError(string.Format("Fialed to insert call. Group: {0} Agent: {1}",
                             callNotifyMsg.mGroup, callNotifyMsg.mAgentName));                        
                     }
-                    // A call event also refreshes the group's queue length. State 1 and no
-                    // Modified bump mean that a queue update never changes a group's enabled flag
-                    // or its change counter.
+                    // A call event also refreshes the group's queue length. Without the modifier a
+                    // queue update never changes a group's enabled flag or its change counter; State
+                    // 1 is used only for a group that is new.
                     if(!DbInsertGroup(this, callNotifyMsg.mGroup, _userState.acdDate, 1, false, callNotifyMsg.mQueueSize))
                     {
                         LogError(string.Format("Fialed to update group. Group: {0} Agent: {1}",
@@ -471,8 +491,8 @@ namespace ACDService
         }
 
         /// <summary>
-        /// Decides the body size for an event header. A nonzero reason leaves the 4096 default and
-        /// the current state in place.
+        /// Decides the body size for an event header. A nonzero reason leaves the body to be
+        /// skipped.
         /// </summary>
         private int ProcessEventMsg(ACDStatMsgHeader hdrMsg, int dataSize, ref int offset)
         {
@@ -599,7 +619,7 @@ namespace ACDService
 
         /// <summary>
         /// Subscribe responses always take mSize minus header as the body size, even when the
-        /// reason is nonzero. A zero-length body sets Ignore so the next read goes back to a
+        /// reason is nonzero. A zero-length body sets Ignore, and ProcessHeader then reads the next
         /// header.
         /// </summary>
         private int ProcessResponseMsg(ACDStatMsgHeader hdrMsg, int dataSize, ref int offset)
@@ -620,8 +640,6 @@ namespace ACDService
                             (ACDReasonType)hdrMsg.mReasonID));
                     }
                     
-                        // With a zero-length body this posts a 0-byte receive. Its completion
-                        // returns 0, which OnRecievedData handles as a closed connection.
                         dataSize = hdrMsg.mSize - _msgHeaderSize;
                         offset = _msgHeaderSize;
                         _userState.expectedMsgType = dataSize == 0 ? ReceiveMessageType.Ignore : ReceiveMessageType.AcdMessageInfo;
@@ -688,6 +706,7 @@ namespace ACDService
             try
             {        
                 state.expectedByteCount = receiveSize;
+                state.receivedByteCount = 0;
                 state.tcpSocket.BeginReceive(dataBuffer, 0,
                                              receiveSize, SocketFlags.None,
                                              OnRecievedData, state);
@@ -833,16 +852,16 @@ namespace ACDService
                     queryWriteLock.ReleaseWriterLock();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                client.LogError("Global TablesNormalization", ex);
             }
             return isNormalizationSucceede;
         }
 
         /// <summary>
-        /// Deletes only this host's rows. Each delete runs only when the one before it removed
-        /// rows, so an empty stock_groups leaves the agents and relations in place. A thrown
-        /// exception is the only path that returns false.
+        /// Deletes only this host's groups, agents and relations, whether or not the tables before
+        /// held rows. A thrown exception is the only path that returns false.
         /// </summary>
         public static bool DbCleanTables(AcdClient client)
         {            
@@ -854,20 +873,13 @@ namespace ACDService
                 connection.Open();                
                 var command = new MySqlCommand(sqlQuery, connection);                
                 command.Parameters.AddWithValue("@host", client.Host);
-                if (command.ExecuteNonQuery() > 0)
-                {
-                    sqlQuery = "DELETE FROM stock_agents WHERE Serv_Name=@host";
-                    command.CommandText = sqlQuery;
-                    if (command.ExecuteNonQuery() > 0)
-                    {
-                        sqlQuery = "DELETE FROM stock_relations WHERE Serv_Name=@host";
-                        command.CommandText = sqlQuery;
-                        if (command.ExecuteNonQuery() > 0)
-                        {
-                            isCleaningSucceeded = true;
-                        }
-                    }
-                }                
+                command.ExecuteNonQuery();
+                sqlQuery = "DELETE FROM stock_agents WHERE Serv_Name=@host";
+                command.CommandText = sqlQuery;
+                command.ExecuteNonQuery();
+                sqlQuery = "DELETE FROM stock_relations WHERE Serv_Name=@host";
+                command.CommandText = sqlQuery;
+                command.ExecuteNonQuery();
             }
             catch (Exception ex)
             {
@@ -1019,10 +1031,10 @@ namespace ACDService
                     }
 
                     //modify?
-                    if (modifier)
+                    if (modifier && !string.IsNullOrEmpty(agentname))
                     {
-                        // Appended to either form: the UPDATE's SET list or the upsert's
-                        // duplicate-key clause.
+                        // Appended to the upsert's duplicate-key clause only: the UPDATE's SET list
+                        // already counts the change.
                         query.Append(", Modified=Modified+1");
                     }
 
@@ -1057,8 +1069,9 @@ namespace ACDService
                     queryWriteLock.ReleaseWriterLock();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                client.LogError("Global DbAgentOnGroupRelation", ex);
             }
 
             // A zero timestamp, as in startup lists without a time, skips the clock-offset update.
@@ -1124,8 +1137,9 @@ namespace ACDService
                     queryWriteLock.ReleaseWriterLock();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                client.LogError("Global DbInsertAgent", ex);
             }
 
             if (timestamp != 0)
@@ -1255,8 +1269,9 @@ namespace ACDService
                     queryWriteLock.ReleaseWriterLock();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                client.LogError("Global DbInsertCDR", ex);
             }
 
             return isQuerySucceed;
@@ -1282,12 +1297,12 @@ namespace ACDService
                     query.AppendFormat("{0}, ", state);
                     query.Append("1, ");
                     query.AppendFormat("{0} ) ON DUPLICATE KEY UPDATE Timestamp=", callsInQueue);
-                    query.AppendFormat("{0}, State={1}", timestamp, state);
+                    query.AppendFormat("{0}", timestamp);
 
-                    //modify?
+                    //modify? Only a change sets the State of an existing group.
                     if (modifier)
                     {
-                        query.Append(", Modified=Modified+1");
+                        query.AppendFormat(", State={0}, Modified=Modified+1", state);
                     }
 
                     query.AppendFormat(", Calls_inQueue={0}", callsInQueue);
@@ -1322,8 +1337,9 @@ namespace ACDService
                     queryWriteLock.ReleaseWriterLock();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                client.LogError("Global DbInsertGroup", ex);
             }
 
             if (timestamp != 0)
@@ -1388,8 +1404,9 @@ namespace ACDService
                     queryWriteLock.ReleaseWriterLock();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                client.LogError("Global DbInsertStatus", ex);
             }
 
             return isQuerySucceed;
@@ -1441,8 +1458,9 @@ namespace ACDService
                     queryWriteLock.ReleaseWriterLock();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                client.LogError("Global DbInsertUpdateTime", ex);
             }
 
             return isQuerySucceed;
@@ -1533,8 +1551,9 @@ namespace ACDService
                     queryWriteLock.ReleaseWriterLock();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                client.LogError("Global DbRelationStatus", ex);
             }
 
             // The time update runs only when an interval was written.
@@ -1941,8 +1960,9 @@ namespace ACDService
                     queryWriteLock.ReleaseWriterLock();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                client.LogError("Global CheckConnection", ex);
             }
         }
 

@@ -48,13 +48,14 @@ namespace ACDService
                                 if (myService.Status == System.ServiceProcess.ServiceControllerStatus.Running)
                                 {
                                     myService.Stop();
-                                    // Waits with no timeout for the new status. Any failure is
-                                    // ignored silently.
+                                    // Waits with no timeout for the new status. A failure is shown
+                                    // on the console.
                                     myService.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped);
                                 }
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
+                                Console.WriteLine("Failed to stop ACDService: " + ex.Message);
                             }
                     return;
                 case "-start": 
@@ -70,8 +71,9 @@ namespace ACDService
                                     myService.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running);
                                 }
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
+                                Console.WriteLine("Failed to start ACDService: " + ex.Message);
                             }
                     break;
                 

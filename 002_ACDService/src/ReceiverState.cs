@@ -16,5 +16,6 @@ namespace ACDService
         public ACDMessageType acdMsgType;
         public int acdDate;
         public int expectedByteCount = 0;
+        public int receivedByteCount = 0;
     }
 }

@@ -8,8 +8,7 @@ using AcdServiceConfigurator;
 namespace ACDService
 {
     /// <summary>
-    /// Date is built with DateTime.FromFileTimeUtc, so the int is read as 100-nanosecond ticks
-    /// since 1601 UTC.
+    /// Date is the device's timestamp, read as seconds since 1970 UTC.
     /// </summary>
     public class RelationStatusEventArgs : EventArgs
     {
@@ -20,7 +19,7 @@ namespace ACDService
         public UInt32 Status { get; set; }
         public RelationStatusEventArgs(int date, UInt32 status, string agentname, string groupname, string host)
         {
-            Date = DateTime.FromFileTimeUtc(date);
+            Date = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(date);
             Status = status;
             Agent = agentname;
             Group = groupname;
@@ -133,7 +132,8 @@ namespace ACDService
                 acdClient.DisconnectFromQuadro();
             }
             mGuardTimer.Stop();
-            foreach (System.Threading.Thread thread in AcdClientProc)
+            // A copy, since the watchdog may be replacing a dead thread in the list meanwhile.
+            foreach (System.Threading.Thread thread in AcdClientProc.ToArray())
             {
                 // Waits at most 3 seconds per thread. The threads are background threads, so a
                 // slow one does not keep the process alive.

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -70,12 +71,16 @@ namespace ACDService.Tests
                 + "event 100 agentupdate sales bob 0\n"
                 + "event 100 overallagentupdate dave 1 Dave Brown\n"
                 + "event 100 overallagentupdate alice 1 Alice Green\n";
+            string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "acd.log");
+            int logStart = File.Exists(log) ? File.ReadAllText(log).Length : 0;
             using (var device = new Device(entry.Port, Data + events))
             {
                 StartCollecting(entry);
                 WaitFor(() => device.Said("Sent event overallagentupdate alice"), 15);
                 WaitFor(() => Rows("SELECT * FROM acd_db.stock_agents WHERE Agent_FullName='Alice Green'").Count == 1, 5);
             }
+            // the group-disable update of the relations is valid SQL
+            Assert.DoesNotContain("Error on DbAgentOnGroupRelation", File.ReadAllText(log).Substring(logStart));
             // the status change closes alice's earlier interval; dave had no relation row, so his is empty
             Assert.Equal(new[] { "sales|alice|1|1", "support|dave|2|0" },
                 Rows("SELECT Group_Name, Agent_Name, Status, TimeEnd - TimeStart > 0 FROM acd_db.stock_status ORDER BY ID"));
@@ -173,6 +178,31 @@ namespace ACDService.Tests
                 while (link.Receive(buffer) > 0)
                 {
                 }
+            }
+            device.Stop();
+        }
+
+        [Fact]
+        public void MessagesWithoutBodyOrWithAFailureReason_AndSplitReads_KeepTheStreamInStep()
+        {
+            var device = new TcpListener(IPAddress.Loopback, 0);
+            device.Start();
+            StartCollecting(Entry(((IPEndPoint)device.LocalEndpoint).Port));
+            using (Socket link = device.AcceptSocket())
+            {
+                // ACD_CONFIG_SUBSCRIBE confirmation with no body, then ACD_STATUS_NOTIFY with reason
+                // ACD_FAILURE and a 36-byte body, then the first half of an ACD_GROUPS_GET header
+                var first = new byte[86];
+                new byte[] { 0, 6, 0, 1, 0, 3, 0, 0, 0, 0, 0, 1, 0, 0, 0, 20, 0, 0, 0, 0 }.CopyTo(first, 0);
+                new byte[] { 0, 6, 0, 2, 0, 0, 0, 1, 0, 0, 0, 2, 0, 0, 0, 56, 0, 0, 0, 0 }.CopyTo(first, 20);
+                new byte[] { 0, 6, 0, 1, 0, 5, 0, 0, 0, 0 }.CopyTo(first, 76);
+                link.Send(first);
+                Thread.Sleep(300);
+                // the rest of that header and its body: one group, "sales"
+                var rest = new byte[30];
+                new byte[] { 0, 3, 0, 0, 0, 40, 0, 0, 0, 0, 0, 0, 0, 1, (byte)'s', (byte)'a', (byte)'l', (byte)'e', (byte)'s' }.CopyTo(rest, 0);
+                link.Send(rest);
+                WaitFor(() => Rows("SELECT * FROM acd_db.stock_groups WHERE Group_Name='sales'").Count == 1, 10);
             }
             device.Stop();
         }

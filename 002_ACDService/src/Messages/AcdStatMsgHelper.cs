@@ -314,17 +314,17 @@ namespace ACDService.Messages
         }
 
         /// <summary>
-        /// Marshal.SizeOf is given a plain object here, not a message struct.
+        /// Reads any message struct T from the start of the array, with no byte-order conversion.
         /// </summary>
-        public static void ByteArrayToStructure(byte[] bytearray, out object obj)
+        public static void ByteArrayToStructure<T>(byte[] bytearray, out T obj) where T : struct
         {
-            obj = new object();
+            obj = new T();
             int len = Marshal.SizeOf(obj);
             IntPtr i = Marshal.AllocHGlobal(len);
             Marshal.Copy(bytearray, 0, i, len);
             try
             {
-                obj = Marshal.PtrToStructure(i, obj.GetType());
+                obj = (T)Marshal.PtrToStructure(i, obj.GetType());
             }
             catch (Exception)
             {
