@@ -81,18 +81,18 @@ namespace AcdDevice
                     switch (method)
                     {
                         case ACDMethodID.ACD_GROUPS_GET:
-                            body = Concat(Wire.Bytes(new ACDGroupsMsg { mGroupCount = IPAddress.HostToNetworkOrder(groups.Count) }),
+                            body = Concat(AcdStatMsgHelper.StructureToByteArray(new ACDGroupsMsg { mGroupCount = IPAddress.HostToNetworkOrder(groups.Count) }),
                                 Concat(groups.Select(Wire.Name).ToArray()));
                             break;
                         case ACDMethodID.ACD_AGENTS_GET:
                             ACDAgentsMsg agentsRequest;
                             AcdStatMsgHelper.ByteArrayToACDAgentsMsg(body, out agentsRequest);
                             string[] agents = members.Where(m => m[0] == agentsRequest.mGroupName).Select(m => m[1]).ToArray();
-                            body = Concat(Wire.Bytes(new ACDAgentsMsg { mGroupName = agentsRequest.mGroupName, mAgentCount = IPAddress.HostToNetworkOrder(agents.Length) }),
+                            body = Concat(AcdStatMsgHelper.StructureToByteArray(new ACDAgentsMsg { mGroupName = agentsRequest.mGroupName, mAgentCount = IPAddress.HostToNetworkOrder(agents.Length) }),
                                 Concat(agents.Select(Wire.Name).ToArray()));
                             break;
                         case ACDMethodID.ACD_OVERALL_AGENTS_GET:
-                            body = Concat(Wire.Bytes(new ACDAgentsMsg { mGroupName = "", mAgentCount = IPAddress.HostToNetworkOrder(agentFullNames.Count) }),
+                            body = Concat(AcdStatMsgHelper.StructureToByteArray(new ACDAgentsMsg { mGroupName = "", mAgentCount = IPAddress.HostToNetworkOrder(agentFullNames.Count) }),
                                 Concat(agentFullNames.Select(a => Concat(Wire.Name(a.Key), Wire.Name(a.Value))).ToArray()));
                             break;
                         case ACDMethodID.ACD_STATUS_GET:
@@ -100,7 +100,7 @@ namespace AcdDevice
                             AcdStatMsgHelper.ByteArrayToACDStatusMsg(body, out statusRequest);
                             string[] member = members.FirstOrDefault(m => m[0] == statusRequest.mGroup && m[1] == statusRequest.mAgent);
                             statusRequest.mStatus = IPAddress.HostToNetworkOrder(member == null ? 0 : int.Parse(member[2]));
-                            body = Wire.Bytes(statusRequest);
+                            body = AcdStatMsgHelper.StructureToByteArray(statusRequest);
                             break;
                         default:
                             // a subscription is confirmed with the request's own body
@@ -131,30 +131,30 @@ namespace AcdDevice
                     {
                         case "status":
                             eventID = ACDEventID.ACD_STATUS_NOTIFY;
-                            body = Wire.Bytes(new ACDStatNotifyMsg { mGroup = e[2], mAgent = e[3], mStatus = Number(e[4]) });
+                            body = AcdStatMsgHelper.StructureToByteArray(new ACDStatNotifyMsg { mGroup = e[2], mAgent = e[3], mStatus = Number(e[4]) });
                             members.RemoveAll(m => m[0] == e[2] && m[1] == e[3]);
                             members.Add(new[] { e[2], e[3], e[4] });
                             break;
                         case "cdr":
                             eventID = ACDEventID.ACD_CDR_NOTIFY;
-                            body = Wire.Bytes(new ACDCDRNotifyMsg { mGroup = e[2], mAgentName = e[3], mStartTime = Number(e[4]), mQueueDuration = Number(e[5]),
+                            body = AcdStatMsgHelper.StructureToByteArray(new ACDCDRNotifyMsg { mGroup = e[2], mAgentName = e[3], mStartTime = Number(e[4]), mQueueDuration = Number(e[5]),
                                 mCallDuration = Number(e[6]), mCaller = e[7], mCallGUID = e[8], mCallState = Number(e[9]), mReason = Number(e[10]) });
                             break;
                         case "call":
                             eventID = ACDEventID.ACD_CALL_NOTIFY;
-                            body = Wire.Bytes(new ACDCallNotifyMsg { mGroup = e[2], mAgentName = e[3], mCallID = e[4], mCallState = Number(e[5]),
+                            body = AcdStatMsgHelper.StructureToByteArray(new ACDCallNotifyMsg { mGroup = e[2], mAgentName = e[3], mCallID = e[4], mCallState = Number(e[5]),
                                 mReason = Number(e[6]), mQueueSize = Number(e[7]) });
                             break;
                         case "groupupdate":
                             eventID = ACDEventID.ACD_GROUP_UPDATE;
-                            body = Wire.Bytes(new ACDConfigUpdateMsg { mGroupName = e[2], mAgentName = "", mStatus = Number(e[3]), mAgentFullName = "" });
+                            body = AcdStatMsgHelper.StructureToByteArray(new ACDConfigUpdateMsg { mGroupName = e[2], mAgentName = "", mStatus = Number(e[3]), mAgentFullName = "" });
                             groups.Remove(e[2]);
                             if (e[3] != "0")
                                 groups.Add(e[2]);
                             break;
                         case "agentupdate":
                             eventID = ACDEventID.ACD_AGENT_UPDATE;
-                            body = Wire.Bytes(new ACDConfigUpdateMsg { mGroupName = e[2], mAgentName = e[3], mStatus = Number(e[4]), mAgentFullName = "" });
+                            body = AcdStatMsgHelper.StructureToByteArray(new ACDConfigUpdateMsg { mGroupName = e[2], mAgentName = e[3], mStatus = Number(e[4]), mAgentFullName = "" });
                             if (e[4] == "0")
                                 members.RemoveAll(m => m[0] == e[2] && m[1] == e[3]);
                             else if (!members.Any(m => m[0] == e[2] && m[1] == e[3]))
@@ -163,7 +163,7 @@ namespace AcdDevice
                         default:
                             eventID = ACDEventID.ACD_OVERALL_AGENT_UPDATE;
                             string fullName = string.Join(" ", e.Skip(4));
-                            body = Wire.Bytes(new ACDConfigUpdateMsg { mGroupName = "", mAgentName = e[2], mStatus = Number(e[3]), mAgentFullName = fullName });
+                            body = AcdStatMsgHelper.StructureToByteArray(new ACDConfigUpdateMsg { mGroupName = "", mAgentName = e[2], mStatus = Number(e[3]), mAgentFullName = fullName });
                             agentFullNames[e[2]] = fullName;
                             break;
                     }
@@ -221,7 +221,7 @@ namespace AcdDevice
                 mSize = IPAddress.HostToNetworkOrder(Wire.HeaderSize + body.Length),
                 mTimestamp = IPAddress.HostToNetworkOrder((int)DateTimeOffset.UtcNow.ToUnixTimeSeconds())
             };
-            byte[] message = Concat(Wire.Bytes(header), body);
+            byte[] message = Concat(AcdStatMsgHelper.StructureToByteArray(header), body);
             lock (stream)
             {
                 stream.Write(message, 0, message.Length);
@@ -232,11 +232,6 @@ namespace AcdDevice
     static class Wire
     {
         public static readonly int HeaderSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(ACDStatMsgHeader));
-
-        public static byte[] Bytes(object message)
-        {
-            return AcdStatMsgHelper.StructureToByteArray(message);
-        }
 
         /// <summary>
         /// A name as the device sends it in lists: 16 bytes of NUL-padded ASCII.
