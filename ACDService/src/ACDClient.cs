@@ -783,7 +783,7 @@ namespace ACDService
         {
             client.LogMessage("TablesNormalization");
             bool isNormalizationSucceede = false;
-            bool isAlteringNeeded = false;
+            bool isColumnFound = false;
             try
             {
 
@@ -805,9 +805,7 @@ namespace ACDService
                             {
                                 if (reader.GetString(0) == "Agent_FullName")
                                 {
-                                    // The flag is true when the column is already there, so no
-                                    // ALTER is needed.
-                                    isAlteringNeeded = true;
+                                    isColumnFound = true;
                                     break;
                                 }
                             }
@@ -818,7 +816,7 @@ namespace ACDService
                     isNormalizationSucceede = true;
 
                     //not found. Add new column                    
-                    if (!isAlteringNeeded)
+                    if (!isColumnFound)
                     {
                         isNormalizationSucceede = false;
                         query.Remove(0, query.Length);

@@ -13,12 +13,12 @@ namespace ACDService
     {
         private System.ComponentModel.IContainer components = null;
         private System.ServiceProcess.ServiceProcessInstaller acdProcessInstaller;
-        private System.ServiceProcess.ServiceInstaller acdEventRecInstaller;
+        private System.ServiceProcess.ServiceInstaller acdServiceInstaller;
 
         /// <summary>
         /// Обработчик окончания установщика.
         /// </summary>
-        private void serviceProcessInstaller1_Committed(object sender, InstallEventArgs e)
+        private void acdProcessInstaller_Committed(object sender, InstallEventArgs e)
         {
         }
 
@@ -36,21 +36,21 @@ namespace ACDService
         private void InitializeComponent()
         {
             this.acdProcessInstaller = new System.ServiceProcess.ServiceProcessInstaller();
-            this.acdEventRecInstaller = new System.ServiceProcess.ServiceInstaller();
+            this.acdServiceInstaller = new System.ServiceProcess.ServiceInstaller();
             // 
             // acdProcessInstaller
             // 
             this.acdProcessInstaller.Account = System.ServiceProcess.ServiceAccount.LocalSystem;
             this.acdProcessInstaller.Installers.AddRange(new System.Configuration.Install.Installer[] {
-            this.acdEventRecInstaller});
+            this.acdServiceInstaller});
             this.acdProcessInstaller.Password = null;
             this.acdProcessInstaller.Username = null;
-            this.acdProcessInstaller.Committed += new System.Configuration.Install.InstallEventHandler(this.serviceProcessInstaller1_Committed);
+            this.acdProcessInstaller.Committed += new System.Configuration.Install.InstallEventHandler(this.acdProcessInstaller_Committed);
             // 
-            // acdEventRecInstaller
+            // acdServiceInstaller
             // 
-            this.acdEventRecInstaller.ServiceName = "ACDService";
-            this.acdEventRecInstaller.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
+            this.acdServiceInstaller.ServiceName = "ACDService";
+            this.acdServiceInstaller.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
             // 
             // ProjectInstaller
             // 

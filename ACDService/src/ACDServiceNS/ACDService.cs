@@ -28,7 +28,7 @@ namespace ACDServiceNS
         private static global::ACDService.Server dbController = new global::ACDService.Server();
 
         private System.ComponentModel.IContainer components = null;
-        private System.Diagnostics.EventLog syncEventLogger;
+        private System.Diagnostics.EventLog eventLogger;
 
         public static ACDService ServiceInstance { get; set; }
 
@@ -54,8 +54,8 @@ namespace ACDServiceNS
         {
             InitializeComponent();
 
-            this.syncEventLogger.Source = "ACDService";
-            this.syncEventLogger.Log = "Application";
+            this.eventLogger.Source = "ACDService";
+            this.eventLogger.Log = "Application";
             ServiceInstance = this;
         }
 
@@ -93,8 +93,8 @@ namespace ACDServiceNS
                 bool exiting = false;
                 TimeSpan pollingTimeSpan = new TimeSpan(0, 0, 20);
                 TimeSpan retryTimeSpan = new TimeSpan(0, 0, 5);
-                TimeSpan infiniteMinuteTimeSpan = new TimeSpan(0, 0, 1);
-                TimeSpan timeToWait = infiniteMinuteTimeSpan;
+                TimeSpan firstWaitTimeSpan = new TimeSpan(0, 0, 1);
+                TimeSpan timeToWait = firstWaitTimeSpan;
 
                 try
                 {
@@ -181,18 +181,18 @@ namespace ACDServiceNS
         /// </summary>
         private void InitializeComponent()
         {
-            this.syncEventLogger = new System.Diagnostics.EventLog();
-            ((System.ComponentModel.ISupportInitialize)(this.syncEventLogger)).BeginInit();
+            this.eventLogger = new System.Diagnostics.EventLog();
+            ((System.ComponentModel.ISupportInitialize)(this.eventLogger)).BeginInit();
             // 
-            // syncEventLogger
+            // eventLogger
             // 
-            this.syncEventLogger.Log = "Application";
-            this.syncEventLogger.Source = "ACDService";
+            this.eventLogger.Log = "Application";
+            this.eventLogger.Source = "ACDService";
             // 
             // ACDService
             // 
             this.ServiceName = "ACDService";
-            ((System.ComponentModel.ISupportInitialize)(this.syncEventLogger)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(this.eventLogger)).EndInit();
 
         }
 
