@@ -33,7 +33,7 @@ namespace ACDService
         /// fully parsed before the next receive is posted. Bodies larger than 4096 bytes are
         /// refused in ProcessHeader.
         /// </summary>
-        byte[] dataBuffer = new byte[4096];
+        byte[] dataBuffer = new byte[AcdStatMsgHelper.MAX_ACD_MESSAGE_SIZE];
         
         internal enum ClientState
         {
@@ -552,10 +552,10 @@ namespace ACDService
                     int currentOffset = Marshal.SizeOf(groupsMsg);
                     // The buffer length bounds the count, so a large mGroupCount cannot read past
                     // 4096 bytes. Example: 8-byte struct and 4096 bytes allow at most 255 names.
-                    for (int i = 0; i < groupsMsg.mGroupCount && currentOffset + 16 <= dataBuffer.Length; i++)
+                    for (int i = 0; i < groupsMsg.mGroupCount && currentOffset + AcdStatMsgHelper.MAX_GROUP_NAME_LENGTH <= dataBuffer.Length; i++)
                     {
-                        string group = Encoding.ASCII.GetString(dataBuffer, currentOffset, 16).TrimEnd(new char[] { '\0' });
-                        currentOffset += 16;
+                        string group = Encoding.ASCII.GetString(dataBuffer, currentOffset, AcdStatMsgHelper.MAX_GROUP_NAME_LENGTH).TrimEnd(new char[] { '\0' });
+                        currentOffset += AcdStatMsgHelper.MAX_GROUP_NAME_LENGTH;
                         DbInsertGroup(this, group, _userState.acdDate, 1, true, 0);
                         // Each group found asks for its agents, and each agent response asks for
                         // that agent's status.
@@ -571,10 +571,10 @@ namespace ACDService
                     ACDAgentsMsg agentsMsg;
                     AcdStatMsgHelper.ByteArrayToACDAgentsMsg(dataBuffer, out agentsMsg);
                     int currentPosition = Marshal.SizeOf(agentsMsg);
-                    for (int i = 0; i < agentsMsg.mAgentCount && currentPosition + 16 <= dataBuffer.Length; i++)
+                    for (int i = 0; i < agentsMsg.mAgentCount && currentPosition + AcdStatMsgHelper.MAX_AGENT_NAME_LENGTH <= dataBuffer.Length; i++)
                     {
-                        string agent = Encoding.ASCII.GetString(dataBuffer, currentPosition, 16).TrimEnd(new char[] { '\0' });
-                        currentPosition += 16;
+                        string agent = Encoding.ASCII.GetString(dataBuffer, currentPosition, AcdStatMsgHelper.MAX_AGENT_NAME_LENGTH).TrimEnd(new char[] { '\0' });
+                        currentPosition += AcdStatMsgHelper.MAX_AGENT_NAME_LENGTH;
                         GetAgentStatusInGroup(agentsMsg.mGroupName, agent);
                         DbAgentOnGroupRelation(this, agentsMsg.mGroupName, agent, _userState.acdDate, 1, true);
                     }
@@ -588,8 +588,8 @@ namespace ACDService
                     // all.
                     for (int i = 0; i < agents_full_names_msg.mAgentCount && agent_position + 32 <= dataBuffer.Length; i++)
                     {
-                        string agent = Encoding.ASCII.GetString(dataBuffer, agent_position, 16).TrimEnd(new char[] { '\0' });
-                        agent_position += 16;
+                        string agent = Encoding.ASCII.GetString(dataBuffer, agent_position, AcdStatMsgHelper.MAX_AGENT_NAME_LENGTH).TrimEnd(new char[] { '\0' });
+                        agent_position += AcdStatMsgHelper.MAX_AGENT_NAME_LENGTH;
 
                         string agentsFullName = Encoding.ASCII.GetString(dataBuffer, agent_position, 16).TrimEnd(new char[] { '\0' });
                         agent_position += 16;
@@ -763,7 +763,7 @@ namespace ACDService
         {
             header = new ACDStatMsgHeader
                          {
-                             mVersion = IPAddress.HostToNetworkOrder((short)6),
+                             mVersion = IPAddress.HostToNetworkOrder(AcdStatMsgHelper.ACD_STAT_VERSION),
                              mType = IPAddress.HostToNetworkOrder((short)msgType),
                              mCommandID = IPAddress.HostToNetworkOrder((short)methodID),
                              mReasonID = IPAddress.HostToNetworkOrder((short)ACDReasonType.ACD_OK),

@@ -9,9 +9,9 @@ namespace ACDService.Messages
 	/// </summary>
 	public struct ACDConfigUpdateMsg
 	{
-		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = AcdStatMsgHelper.MAX_GROUP_NAME_LENGTH)]
 		public String mGroupName;
-		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = AcdStatMsgHelper.MAX_AGENT_NAME_LENGTH)]
 		public String mAgentName;
 		public Int32 mStatus;
 		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
