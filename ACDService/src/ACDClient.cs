@@ -635,7 +635,7 @@ namespace ACDService
                     if (hdrMsg.mReasonID != 0)
                     {
                         LogMessage(string.Format("{0} ID={1}. {2}",
-                            (ACDMethodID)hdrMsg.mCommandID, 
+                            methodID,
                             hdrMsg.mTransactionID,
                             (ACDReasonType)hdrMsg.mReasonID));
                     }
@@ -654,7 +654,7 @@ namespace ACDService
                     if (hdrMsg.mReasonID != 0)
                     {
                         LogMessage(string.Format("{0} ID={1}. {2}",
-                            (ACDMethodID)hdrMsg.mCommandID,
+                            methodID,
                             hdrMsg.mTransactionID,
                             (ACDReasonType)hdrMsg.mReasonID));
                     }
@@ -1046,10 +1046,9 @@ namespace ACDService
                         command.Connection.Open();
                         if (command.Connection.Ping())
                         {
-                            var q = command.ExecuteNonQuery();
                             // MySQL counts an upserted update as 2 affected rows and an unchanged
                             // one as 0, so a duplicate with identical values reports false.
-                            isQuerySucceed = q > 0;
+                            isQuerySucceed = command.ExecuteNonQuery() > 0;
                         }
                     }
 
@@ -1115,8 +1114,7 @@ namespace ACDService
 
                         if (command.Connection.Ping())
                         {
-                            var q = command.ExecuteNonQuery();
-                            isQuerySucceed = q > 0;
+                            isQuerySucceed = command.ExecuteNonQuery() > 0;
                         }
                     }
 
@@ -1182,8 +1180,7 @@ namespace ACDService
 
                         if (command.Connection.Ping())
                         {
-                            var q = command.ExecuteNonQuery();
-                            isQuerySucceed = q > 0;
+                            isQuerySucceed = command.ExecuteNonQuery() > 0;
                         }
                     }
 
@@ -1248,8 +1245,7 @@ namespace ACDService
 
                         if (command.Connection.Ping())
                         {
-                            var q = command.ExecuteNonQuery();
-                            isQuerySucceed = q > 0;
+                            isQuerySucceed = command.ExecuteNonQuery() > 0;
                         }
                     }
 
@@ -1315,8 +1311,7 @@ namespace ACDService
 
                         if (command.Connection.Ping())
                         {
-                            var q = command.ExecuteNonQuery();
-                            isQuerySucceed = q > 0;
+                            isQuerySucceed = command.ExecuteNonQuery() > 0;
                         }
                     }
 
@@ -1383,8 +1378,7 @@ namespace ACDService
 
                         if (command.Connection.Ping())
                         {
-                            var q = command.ExecuteNonQuery();
-                            isQuerySucceed = q > 0;
+                            isQuerySucceed = command.ExecuteNonQuery() > 0;
                         }
                     }
 
@@ -1437,8 +1431,7 @@ namespace ACDService
 
                         if (command.Connection.Ping())
                         {
-                            var q = command.ExecuteNonQuery();
-                            isQuerySucceed = q > 0;
+                            isQuerySucceed = command.ExecuteNonQuery() > 0;
                         }
                     }
 

@@ -45,9 +45,8 @@ namespace ACDServiceNS
         // An error occured.
         internal static void LogError(System.Exception throwedException, string funcName)
         {
-            string exceptionString = throwedException.Message;
             WriteLog(
-                LogLevel.Error, string.Format("An error occured in {0}. {1}", funcName, exceptionString));
+                LogLevel.Error, string.Format("An error occured in {0}. {1}", funcName, throwedException.Message));
         }
 
         public ACDService()
@@ -92,7 +91,6 @@ namespace ACDServiceNS
             {
                 bool exiting = false;
                 TimeSpan pollingTimeSpan = new TimeSpan(0, 0, 20);
-                TimeSpan retryTimeSpan = new TimeSpan(0, 0, 5);
                 TimeSpan firstWaitTimeSpan = new TimeSpan(0, 0, 1);
                 TimeSpan timeToWait = firstWaitTimeSpan;
 
@@ -103,15 +101,13 @@ namespace ACDServiceNS
                         throw new System.ArgumentException();
                     }
                     logger.Debug("Loading settings");
-                    bool b = global::ACDService.Server.LoadSettings();
-                    if (!b)
+                    if (!global::ACDService.Server.LoadSettings())
                     {
                         WriteLog(LogLevel.Error, "Failed to load settings");
                     }
                     else
                     {
-                        bool c = global::ACDService.Server.StartCollectingData();
-                        if(!c)
+                        if(!global::ACDService.Server.StartCollectingData())
                             WriteLog(LogLevel.Error, "Failed to start collecting ACD data");
                     }
 
